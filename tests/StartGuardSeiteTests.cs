@@ -1,0 +1,63 @@
+using System;
+using Xunit;
+
+namespace DrameZo.Tests
+{
+    /// <summary>The start helper's own HTTP answers (job 13).</summary>
+    public class StartGuardSeiteTests : IDisposable
+    {
+        private readonly int _port = TestUmgebung.NeuePorts();
+        private readonly StartGuard _guard = new StartGuard();
+
+        public StartGuardSeiteTests()
+        {
+            TestUmgebung.Docker("up");
+            _guard.Start();
+        }
+
+        public void Dispose()
+        {
+            _guard.Dispose();
+            Environment.SetEnvironmentVariable("TORDENIA_START_VORSCHAU", null);
+        }
+
+        [Fact]
+        public void ZustandSeiteUndOptionsAntworten()
+        {
+            string zustand = TestUmgebung.Anfrage(_port, "GET", "/zustand");
+            Assert.StartsWith("HTTP/1.1 200", zustand);
+            Assert.Contains("\"fall\":", zustand);
+            Assert.Contains("\"wacheBasis\":\"http://127.0.0.1:" + _port + "\"", zustand);
+
+            string seite = TestUmgebung.Anfrage(_port, "GET", "/");
+            Assert.Contains("text/html", seite);
+            Assert.Contains("Tordenia jetzt starten", seite);
+            Assert.Contains("var Z = {\"fall\":", seite);
+
+            Assert.StartsWith("HTTP/1.1 204", TestUmgebung.Anfrage(_port, "OPTIONS", "/aktion/start"));
+        }
+
+        [Fact]
+        public void AktionenPruefenHerkunftUndName()
+        {
+            string fremd = TestUmgebung.Anfrage(_port, "POST", "/aktion/start", "Origin: http://fremd.example\r\n");
+            Assert.StartsWith("HTTP/1.1 403", fremd);
+            Assert.Contains("\"grund\":\"herkunft\"", fremd);
+
+            string unbekannt = TestUmgebung.Anfrage(_port, "POST", "/aktion/gibtsnicht",
+                "Origin: http://127.0.0.1:" + _port + "\r\n");
+            Assert.Contains("{\"ok\":false,\"grund\":\"unbekannt\"}", unbekannt);
+        }
+
+        [Fact]
+        public void VorschauNurMitSchalter()
+        {
+            Assert.DoesNotContain("\"vorschau\":true", TestUmgebung.Anfrage(_port, "GET", "/?vorschau=stoerung"));
+
+            Environment.SetEnvironmentVariable("TORDENIA_START_VORSCHAU", "1");
+            string seite = TestUmgebung.Anfrage(_port, "GET", "/?vorschau=stoerung");
+            Assert.Contains("\"fall\":\"stoerung\"", seite);
+            Assert.Contains("\"vorschau\":true", seite);
+        }
+    }
+}
