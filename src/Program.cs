@@ -597,6 +597,8 @@ namespace DrameZo
                         result.StdErr = "timeout";
                         return result;
                     }
+                    // Waits for the asynchronous readers too, so StdOut and StdErr are complete.
+                    p.WaitForExit();
                     result.ExitCode = p.ExitCode;
                     result.StdOut = outBuf.ToString();
                     result.StdErr = errBuf.ToString();
