@@ -305,6 +305,7 @@ h1{font-size:1.5rem; line-height:1.3; font-weight:700; letter-spacing:-.02em;
     e('hilfeText').textContent = t('hilft_nicht_text');
     e('diagnose').textContent = t('knopf_diagnose');
     zeigen(e('diagnose'), Z.diagnoseMoeglich !== false);
+    e('diagnose').onclick = function(){ ausloesen('diagnose'); };
     zeigen(e('hilfe'), b.hilfe !== false);
     // Der Bereich wird EINMAL je Zustand aufgeklappt angeboten. Vorher stand
     // hier ein setAttribute bei jedem Neuzeichnen: die Seite zeichnet alle

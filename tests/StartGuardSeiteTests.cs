@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using Xunit;
 
 namespace DrameZo.Tests
@@ -47,6 +49,31 @@ namespace DrameZo.Tests
             string unbekannt = TestUmgebung.Anfrage(_port, "POST", "/aktion/gibtsnicht",
                 "Origin: http://127.0.0.1:" + _port + "\r\n");
             Assert.Contains("{\"ok\":false,\"grund\":\"unbekannt\"}", unbekannt);
+        }
+
+        [Fact]
+        public void DiagnoseStartetDasSkriptOderMeldetDessenFehlen()
+        {
+            string ordner = Path.Combine(TestUmgebung.Repo, "build", "windows", "scripts");
+            string skript = Path.Combine(ordner, "diagnose-bundle.cmd");
+            string marker = Path.Combine(TestUmgebung.Wurzel, "diagnose-lief");
+            try
+            {
+                Assert.Contains("{\"ok\":false,\"grund\":\"fehlt\"}", TestUmgebung.Anfrage(_port, "POST", "/aktion/diagnose"));
+
+                Directory.CreateDirectory(ordner);
+                File.WriteAllText(skript, "#!/bin/sh\ntouch '" + marker + "'\n");
+                Process.Start("chmod", "+x " + skript).WaitForExit();
+                Assert.Contains("{\"ok\":true}", TestUmgebung.Anfrage(_port, "POST", "/aktion/diagnose"));
+                Assert.True(TestUmgebung.Warte(() => File.Exists(marker)));
+            }
+            finally { Directory.Delete(Path.Combine(TestUmgebung.Repo, "build"), true); }
+        }
+
+        [Fact]
+        public void SeiteVerbindetDenDiagnoseKnopf()
+        {
+            Assert.Contains("e('diagnose').onclick = function(){ ausloesen('diagnose'); };", GuardSeite.Bauen("{}"));
         }
 
         [Fact]
