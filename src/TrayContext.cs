@@ -405,6 +405,7 @@ namespace DrameZo
 
             if (dr == DialogResult.Yes)
             {
+                ExitTray();
                 return;
             }
 
