@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -22,6 +23,7 @@ namespace DrameZo.Tests
         public static readonly string Daten = Path.Combine(Wurzel, "data");
         public static readonly string DockerDatei = Path.Combine(Wurzel, "docker.json");
         public static readonly string StubBin;
+        private static readonly BlockingCollection<Action> UiAufgaben = new BlockingCollection<Action>();
 
         static TestUmgebung()
         {
@@ -36,6 +38,29 @@ namespace DrameZo.Tests
             Environment.SetEnvironmentVariable("DOCKER_STAND_IN_STATE", DockerDatei);
             Environment.SetEnvironmentVariable("TORDENIA_START_ERSATZPORTS", ",");
             Environment.SetEnvironmentVariable("PATH", StubBin + ";:" + StubBin + ":" + Environment.GetEnvironmentVariable("PATH"));
+
+            var ui = new Thread(() => { foreach (Action a in UiAufgaben.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+        }
+
+        /// <summary>
+        /// Runs window code on the one STA thread of the whole run (Mono's Windows Forms does not end a
+        /// message loop on a second UI thread); false when it did not finish in time.
+        /// </summary>
+        public static bool ImUi(Action aktion, int ms = 60000)
+        {
+            var fertig = new ManualResetEvent(false);
+            Exception fehler = null;
+            UiAufgaben.Add(() =>
+            {
+                try { aktion(); }
+                catch (Exception e) { fehler = e; }
+                finally { fertig.Set(); }
+            });
+            if (!fertig.WaitOne(ms)) return false;
+            if (fehler != null) throw new Exception("UI thread", fehler);
+            return true;
         }
 
         /// <summary>Fresh ports for the helper, the dashboard and the backend; returns the helper's.</summary>
