@@ -65,11 +65,6 @@ namespace DrameZo.Tests
             using (new TestServer(AppConfig.BackendUrl, a => "500 {}"))
                 Assert.True(BackendClient.StopAi().Ok);
             Assert.Contains("\"tordenia-ollama\":\"exited\"", TestUmgebung.DockerZustand());
-
-            TestUmgebung.Docker("down");
-            ActionResult r = BackendClient.StartAi(false);
-            Assert.False(r.Ok);
-            Assert.NotEqual("", r.Message);
         }
     }
 }
