@@ -16,7 +16,6 @@ export MONO_IOMAP="${MONO_IOMAP:-all}"
 export TORDENIA_REPO_DIR="${TORDENIA_REPO_DIR:-$STUBS/tordenia}"
 export TORDENIA_DATA_ROOT="${TORDENIA_DATA_ROOT:-$STUBS/.run/data}"
 export TORDENIA_LOGS_DIR="${TORDENIA_LOGS_DIR:-$TORDENIA_DATA_ROOT/logs}"
-mkdir -p "$TORDENIA_LOGS_DIR"
 
 # Docker Desktop is looked up relative to the working directory under Mono (ProgramFiles is empty).
 cd "$STUBS" || exit 1
