@@ -155,7 +155,8 @@ namespace DrameZo
 
         private void ReloadEngine()
         {
-            // The fallback navigates again. With WebView2, setting Source again reloads the page.
+            // The fallback navigates again. WebView2 skips a Source equal to the current one, so
+            // its Reload method is called.
             if (_webBrowser != null)
             {
                 try { _webBrowser.Navigate(_url); } catch { }
@@ -163,7 +164,7 @@ namespace DrameZo
             }
             if (_engine != null)
             {
-                TrySetWebView2Source(_engine, _url);
+                try { _engine.GetType().GetMethod("Reload", Type.EmptyTypes).Invoke(_engine, null); } catch { }
             }
         }
 

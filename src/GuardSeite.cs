@@ -357,6 +357,7 @@ h1{font-size:1.5rem; line-height:1.3; font-weight:700; letter-spacing:-.02em;
       .then(function(r){ return r.json(); })
       .then(function(neu){
         fehlversuche = 0;
+        if (meldungsSchluessel === 'keine_verbindung') meldungsSchluessel = null;
         var vorher = Z.fall;
         var basis = Z.wacheBasis;
         Z = neu; Z.wacheBasis = basis;

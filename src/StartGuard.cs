@@ -980,10 +980,13 @@ namespace DrameZo
             if (pfad == "/aktion/start")
             {
                 // While a start is in progress, further start requests are acknowledged without
-                // queuing a second one.
-                if (_startLaeuft)
-                    return "{\"ok\":true,\"grund\":\"laeuft\"}";
-                _startLaeuft = true;
+                // queuing a second one. Check and set share the lock, as requests run in parallel.
+                lock (_sperre)
+                {
+                    if (_startLaeuft)
+                        return "{\"ok\":true,\"grund\":\"laeuft\"}";
+                    _startLaeuft = true;
+                }
                 _startFehl = false;
                 _startBefohlen = DateTime.UtcNow;
                 ThreadPool.QueueUserWorkItem(StartAusfuehren);

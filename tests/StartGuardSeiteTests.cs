@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Jint;
 using Xunit;
 
 namespace DrameZo.Tests
@@ -74,6 +75,33 @@ namespace DrameZo.Tests
         public void SeiteVerbindetDenDiagnoseKnopf()
         {
             Assert.Contains("e('diagnose').onclick = function(){ ausloesen('diagnose'); };", GuardSeite.Bauen("{}"));
+        }
+
+        [Fact]
+        public void KeineVerbindungVergehtMitDerNaechstenAntwort()
+        {
+            string seite = GuardSeite.Bauen("{\"fall\":\"dienste_aus\"}");
+            int anfang = seite.IndexOf("<script>") + "<script>".Length;
+            var js = new Engine();
+            // Nur das, was das Skript der Seite anfasst: Knoten, Intervall und ein fetch, das
+            // ohne Antwort scheitert.
+            js.Execute(@"var knoten = {}, intervall = null, antwort = null;
+                function neuerKnoten(){ var k = { style:{}, versteckt:false, setAttribute:function(){},
+                  appendChild:function(){}, addEventListener:function(){}, getElementsByTagName:function(){ return []; } };
+                  k.classList = { add:function(){ k.versteckt = true; }, remove:function(){ k.versteckt = false; } };
+                  return k; }
+                var document = { documentElement:neuerKnoten(), createElement:neuerKnoten,
+                  getElementById:function(id){ return knoten[id] || (knoten[id] = neuerKnoten()); } };
+                function setInterval(f){ intervall = f; }
+                function fetch(){ return antwort ? Promise.resolve({ json:function(){ return antwort; } })
+                                                 : Promise.reject(new Error('weg')); }");
+            js.Execute(seite.Substring(anfang, seite.IndexOf("</script>") - anfang));
+
+            for (int i = 0; i < 3; i++) js.Execute("intervall();");
+            Assert.False(js.Evaluate("knoten.meldung.versteckt").AsBoolean());
+            Assert.StartsWith("Diese Seite erreicht den Tordenia Starthelfer", js.Evaluate("knoten.meldung.textContent").AsString());
+            js.Execute("antwort = { fall:'dienste_aus' }; intervall();");
+            Assert.True(js.Evaluate("knoten.meldung.versteckt").AsBoolean());
         }
 
         [Fact]
