@@ -221,35 +221,34 @@ namespace DrameZo
         {
             var z = new GuardZustand();
 
-            bool freigabeDatei = FreigabeDateiFrisch();
-            z.StartLaeuft = _startLaeuft || freigabeDatei;
+            z.StartLaeuft = _startLaeuft || FreigabeDateiFrisch();
             z.LetzterStartFehl = _startFehl;
 
             // --- Antwortet schon etwas auf dem Dashboard-Port? ---
             int dashPort = GuardConfig.DashboardPort;
-            int laufenderPort = GuardConfig.BackendPort;
-            bool diensteSprechen = false;
+            int backendPort = GuardConfig.BackendPort;
+            bool dashboardAntwortet = false;
             // Skip the HTTP probe while this helper holds the dashboard port itself. Otherwise our
             // own status page would answer and count as the dashboard being up.
             if (!HaeltErsatzPort(dashPort) && PortOffen(dashPort, 400))
             {
                 var antwort = BackendClient.HttpGet(
                     "http://127.0.0.1:" + dashPort.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/", 2500);
-                diensteSprechen = antwort.Sent && antwort.StatusCode < 500;
+                dashboardAntwortet = antwort.Sent && antwort.StatusCode < 500;
             }
-            bool antwortHat = false;
-            if (PortOffen(laufenderPort, 400))
+            bool backendGesund = false;
+            if (PortOffen(backendPort, 400))
             {
                 var antwort = BackendClient.HttpGet(
                     AppConfig.BackendUrl + "/health", 2500);
-                antwortHat = antwort.Sent && antwort.StatusCode == 200;
+                backendGesund = antwort.Sent && antwort.StatusCode == 200;
             }
             // Bereit needs both checks: the dashboard answers below 500, and the backend's /health
             // returns exactly 200. A dashboard that answers alone falls through to the container
             // checks below.
-            if (diensteSprechen)
+            if (dashboardAntwortet)
             {
-                if (antwortHat)
+                if (backendGesund)
                 {
                     z.Fall = GuardFall.Bereit;
                     z.DiensteBereit = z.DiensteGesamt;
@@ -291,7 +290,7 @@ namespace DrameZo
             if (angehalten > 0) FrischeDockerDaten();
 
             int bereit = 0, gesamt = 0;
-            bool irgendeinNeustart = false, irgendeiner_vorhanden = false;
+            bool irgendeinNeustart = false, irgendeinerVorhanden = false;
             string[] dienste = KernDienste();
             for (int i = 0; i < dienste.Length; i++)
             {
@@ -303,12 +302,12 @@ namespace DrameZo
                     if (zustand == "restarting") irgendeinNeustart = true;
                     if (zustand == "running" || zustand == "restarting" ||
                         zustand == "created" || zustand == "paused")
-                        irgendeiner_vorhanden = true;
+                        irgendeinerVorhanden = true;
                 }
             }
             // One extra point is given for a healthy backend, then capped at DiensteGesamt. This
             // keeps the status page from showing more ready services than exist.
-            z.DiensteBereit       = bereit + (antwortHat ? 1 : 0);
+            z.DiensteBereit = bereit + (backendGesund ? 1 : 0);
             if (z.DiensteBereit > z.DiensteGesamt)
                 z.DiensteBereit = z.DiensteGesamt;
 
@@ -365,7 +364,7 @@ namespace DrameZo
             // Containers exist but are not all running. This is Startet while nothing has been
             // running yet or the first running service came up at most 300 s ago, and Stoerung
             // after that. For example, running since 310 s gives Stoerung.
-            if (irgendeiner_vorhanden)
+            if (irgendeinerVorhanden)
             {
                 double sekundenLaufend = _laufenSeit == DateTime.MinValue
                     ? 0
@@ -497,9 +496,9 @@ namespace DrameZo
                 }
                 else
                 {
-                    string stilleFehlerMeldung = r.StdErr;
-                    if (String.IsNullOrEmpty(stilleFehlerMeldung)) stilleFehlerMeldung = "(ohne Meldung)";
-                    Protokoll("Pause NICHT aufhebbar: " + pausiert[i] + " - " + stilleFehlerMeldung.Trim());
+                    string fehlerMeldung = r.StdErr;
+                    if (String.IsNullOrEmpty(fehlerMeldung)) fehlerMeldung = "(ohne Meldung)";
+                    Protokoll("Pause NICHT aufhebbar: " + pausiert[i] + " - " + fehlerMeldung.Trim());
                 }
             }
 
@@ -558,10 +557,10 @@ namespace DrameZo
                     // name appears twice, the later line wins.
                     if (sep > 0)
                     {
-                        string namen = zeile.Substring(0, sep).Trim();
+                        string name = zeile.Substring(0, sep).Trim();
                         string status = zeile.Substring(sep + 2).Trim().ToLowerInvariant();
-                        if (namen.Length > 0)
-                            neu[namen] = status;
+                        if (name.Length > 0)
+                            neu[name] = status;
                     }
                 }
             }
@@ -685,9 +684,9 @@ namespace DrameZo
                 // joined with spaces and cut to 400 characters for the status page.
                 for (int i = 1; i < zeilen.Length; i++)
                 {
-                    string knacks = zeilen[i].Trim();
-                    if (knacks.Length > 0)
-                        text.Add(knacks);
+                    string zeile = zeilen[i].Trim();
+                    if (zeile.Length > 0)
+                        text.Add(zeile);
                 }
                 if (text.Count > 0)
                 {
