@@ -207,8 +207,7 @@ namespace DrameZo
                 Type webViewType = wrapperAsm.GetType("Microsoft.Web.WebView2.WinForms.WebView2");
                 if (webViewType == null) return null;
 
-                object instance = Activator.CreateInstance(webViewType);
-                Control c = instance as Control;
+                Control c = Activator.CreateInstance(webViewType) as Control;
                 if (c == null) return null;
 
                 TrySetWebView2Source(c, _url);
@@ -251,7 +250,7 @@ namespace DrameZo
                     @"Software\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION"))
                 {
                     if (key != null)
-                        key.SetValue(exeName, unchecked(11001), RegistryValueKind.DWord);
+                        key.SetValue(exeName, 11001, RegistryValueKind.DWord);
                 }
             }
             catch { }
