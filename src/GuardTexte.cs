@@ -338,8 +338,7 @@ namespace DrameZo
             }
             // JavaScriptSerializer escapes characters that are unsafe in HTML, so the JSON can be
             // embedded inside the script element.
-            JavaScriptSerializer s = new JavaScriptSerializer();
-            _json = s.Serialize(Tabelle);
+            _json = new JavaScriptSerializer().Serialize(Tabelle);
             return _json;
         }
 

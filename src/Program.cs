@@ -104,8 +104,7 @@ namespace DrameZo
                 var ov = Environment.GetEnvironmentVariable("TORDENIA_CHAT_URL");
                 if (!string.IsNullOrEmpty(ov)) return ov;
                 // Dashboard: open chat pane overlay
-                var baseUrl = DashboardUrl.TrimEnd('/');
-                return baseUrl + "/?chat=open";
+                return DashboardUrl.TrimEnd('/') + "/?chat=open";
             }
         }
 
@@ -472,8 +471,7 @@ namespace DrameZo
         {
             // Exits non-zero when the client cannot reach the daemon, so a zero exit means the
             // engine is answering.
-            var r = Run("docker", new[] { "version", "--format", "{{.Server.Version}}" }, 8000);
-            return r.Ok;
+            return Run("docker", new[] { "version", "--format", "{{.Server.Version}}" }, 8000).Ok;
         }
 
         public static bool StartDockerDesktop()
@@ -647,15 +645,13 @@ namespace DrameZo
                 var arg = args[0].Trim().ToLowerInvariant();
                 if (arg == "--install-autostart")
                 {
-                    bool ok = Autostart.EnableRegistry();
                     // The exit code 0 or 1 lets installers detect whether the registry write
                     // succeeded.
-                    return ok ? 0 : 1;
+                    return Autostart.EnableRegistry() ? 0 : 1;
                 }
                 if (arg == "--uninstall-autostart")
                 {
-                    bool ok = Autostart.DisableRegistry();
-                    return ok ? 0 : 1;
+                    return Autostart.DisableRegistry() ? 0 : 1;
                 }
                 if (arg == "--starthelfer")
                 {

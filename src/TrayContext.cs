@@ -189,8 +189,7 @@ namespace DrameZo
                     // Allows a start attempt at most once every 5 minutes. The timestamp is set
                     // only when the daemon really was down, so polls where it is up do not reset
                     // the window.
-                    bool goAttempt = (DateTime.UtcNow - _lastDockerStartAttempt).TotalMinutes >= 5;
-                    if (goAttempt)
+                    if ((DateTime.UtcNow - _lastDockerStartAttempt).TotalMinutes >= 5)
                     {
                         _dockerCheckRunning = true;
                         try
@@ -288,8 +287,7 @@ namespace DrameZo
                     // Declining ends the action without a balloon.
                     if (r.Conflict)
                     {
-                        bool force = AskForce();
-                        if (force)
+                        if (AskForce())
                         {
                             ActionResult f = BackendClient.StartAi(true);
                             NotifyResult(f.Ok, I18n.T("notify_resumed"), I18n.T("notify_error"));
