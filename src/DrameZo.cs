@@ -366,8 +366,8 @@ internal static class GuardConfig
             {
                 // GetFullPath resolves the "..\\" candidate against the exe directory. A path that
                 // throws is skipped and the next candidate is tried.
-                string vol = Path.GetFullPath(roh[i]);
-                if (File.Exists(vol)) return vol;
+                string voll = Path.GetFullPath(roh[i]);
+                if (File.Exists(voll)) return voll;
             }
             catch { }
         }
